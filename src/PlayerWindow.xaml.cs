@@ -205,7 +205,8 @@ public partial class PlayerWindow : Window
             // about to be released.
             if (closing) return;   // a janela já foi fechada
             mp.Stop();
-            using var media = new Media(vlc!, new Uri(url));
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) { Ui(OnError); return; }
+            using var media = new Media(vlc!, uri);
             media.AddOption(":network-caching=" + (live ? 1500 : 3000));
             media.AddOption(":http-user-agent=PlayerIV/1.0 (Windows) LibVLC");
             media.AddOption(":http-reconnect");
@@ -347,7 +348,7 @@ public partial class PlayerWindow : Window
         if (live || mp.Length <= 0) return;
         // The seek stops 2 s before the end. With a 60000 ms video the furthest target is 58000
         // ms.
-        mp.Time = Math.Clamp(mp.Time + ms, 0, mp.Length - 2000);
+        mp.Time = Math.Clamp(mp.Time + ms, 0, Math.Max(0, mp.Length - 2000));
         Activity();
     }
 
