@@ -208,7 +208,7 @@ public partial class PlayerWindow : Window
             if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) { Ui(OnError); return; }
             using var media = new Media(vlc!, uri);
             media.AddOption(":network-caching=" + (live ? 1500 : 3000));
-            media.AddOption(":http-user-agent=PlayerIV/1.0 (Windows) LibVLC");
+            media.AddOption(":http-user-agent=" + MainWindow.UserAgent);
             media.AddOption(":http-reconnect");
             if (fromMs > 0)
                 media.AddOption(":start-time=" + (fromMs / 1000.0).ToString(System.Globalization.CultureInfo.InvariantCulture));
