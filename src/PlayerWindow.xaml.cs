@@ -503,9 +503,8 @@ public partial class PlayerWindow : Window
         Video.MediaPlayer = null;
         // Solta primeiro na thread do mp (depois de qualquer URL que ainda esteja na fila),
         // e só então dispõe o objeto em si.
-        var player = mp;
         // The stop and dispose are queued after any play still pending. A play that is still
         // waiting skips its work because closing is already set.
-        Enqueue(() => { player.Stop(); player.Dispose(); });
+        Enqueue(() => { mp.Stop(); mp.Dispose(); });
     }
 }
